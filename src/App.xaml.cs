@@ -12,7 +12,7 @@ public partial class App : Application
 
         ShutdownMode = ShutdownMode.OnMainWindowClose;
 
-        var mode = BootstrapperMode.Install;
+        var mode = BootstrapperMode.InstallOrUpdate;
         // Any argument equal to the switch, in any position and ignoring case, selects uninstall;
         // no arguments means install.
         if (e.Args.Any(argument => string.Equals(argument, BootstrapperSettings.UninstallArgument, StringComparison.OrdinalIgnoreCase)))

@@ -5,7 +5,7 @@ namespace ZalneRa.Bootstrapper;
 
 /// <summary>
 /// Missing JSON strings default to empty. LaunchExecutable defaults to
-/// AppConstants.DefaultLaunchExecutable.
+/// BootstrapperSettings.InstalledClientExecutableName.
 /// </summary>
 internal sealed record ReleaseManifest
 {
@@ -37,7 +37,7 @@ internal sealed record ReleaseManifest
     public bool Mandatory { get; init; }
 
     [JsonPropertyName("launchExecutable")]
-    public string LaunchExecutable { get; init; } = AppConstants.DefaultLaunchExecutable;
+    public string LaunchExecutable { get; init; } = BootstrapperSettings.InstalledClientExecutableName;
 
     /// <summary>
     /// A relative PackageUrl resolves against the manifest location, so
