@@ -152,7 +152,7 @@ internal sealed class InstallerService
         var manifest = await JsonSerializer.DeserializeAsync<ReleaseManifest>(stream, JsonOptions, cancellationToken)
                        ?? throw new InvalidOperationException("Unable to read release manifest.");
 
-        if (!string.Equals(manifest.AppId, "ZalneRa", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(manifest.AppId, BootstrapperSettings.ProductName, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("Manifest points to a different application.");
         }
@@ -258,7 +258,7 @@ internal sealed class InstallerService
         ZipFile.ExtractToDirectory(packagePath, appDirectory, overwriteFiles: true);
 
         var executableFileName = string.IsNullOrWhiteSpace(manifest.LaunchExecutable)
-            ? "ZalneRa.exe"
+            ? BootstrapperSettings.InstalledClientExecutableName
             : manifest.LaunchExecutable;
         var executablePath = Path.Combine(appDirectory, executableFileName);
         if (!File.Exists(executablePath))
@@ -365,17 +365,17 @@ internal sealed class InstallerService
     private static void EnsureProgramsAndFeaturesEntry(InstallState state)
     {
         using var subKey = Registry.CurrentUser.CreateSubKey(
-                               @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ZalneRa",
+                               BootstrapperSettings.UninstallRegistryKeyPath,
                                writable: true)
                            ?? throw new InvalidOperationException("Unable to create uninstall registry key.");
 
-        subKey.SetValue("DisplayName", "ZalneRa");
-        subKey.SetValue("Publisher", "ZalneRa");
+        subKey.SetValue("DisplayName", BootstrapperSettings.ProductName);
+        subKey.SetValue("Publisher", BootstrapperSettings.Publisher);
         subKey.SetValue("DisplayVersion", state.InstalledVersion);
         subKey.SetValue("InstallLocation", BootstrapperSettings.InstallRoot);
         subKey.SetValue("DisplayIcon", BootstrapperSettings.LauncherPath);
-        subKey.SetValue("UninstallString", $"\"{BootstrapperSettings.LauncherPath}\" --uninstall");
-        subKey.SetValue("QuietUninstallString", $"\"{BootstrapperSettings.LauncherPath}\" --uninstall");
+        subKey.SetValue("UninstallString", $"\"{BootstrapperSettings.LauncherPath}\" {BootstrapperSettings.UninstallArgument}");
+        subKey.SetValue("QuietUninstallString", $"\"{BootstrapperSettings.LauncherPath}\" {BootstrapperSettings.UninstallArgument}");
         subKey.SetValue("NoModify", 1, RegistryValueKind.DWord);
         subKey.SetValue("NoRepair", 1, RegistryValueKind.DWord);
         subKey.SetValue("EstimatedSize", EstimateInstalledSizeKb(), RegistryValueKind.DWord);
@@ -384,7 +384,7 @@ internal sealed class InstallerService
     private static void RemoveProgramsAndFeaturesEntry()
     {
         Registry.CurrentUser.DeleteSubKeyTree(
-            @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ZalneRa",
+            BootstrapperSettings.UninstallRegistryKeyPath,
             throwOnMissingSubKey: false);
     }
 
@@ -448,7 +448,7 @@ internal sealed class InstallerService
     private static void StopRunningClients()
     {
         var currentPid = Environment.ProcessId;
-        var processName = Path.GetFileNameWithoutExtension("ZalneRa.exe");
+        var processName = Path.GetFileNameWithoutExtension(BootstrapperSettings.InstalledClientExecutableName);
         foreach (var process in Process.GetProcessesByName(processName))
         {
             try
