@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -191,7 +192,7 @@ public partial class MainWindow : Window
 
     private void AppendLine(string text)
     {
-        TerminalLinesPanel.Children.Add(new System.Windows.Controls.TextBlock
+        TerminalLinesPanel.Children.Add(new TextBlock
         {
             Text = text,
             Foreground = new SolidColorBrush(Color.FromRgb(156, 255, 172)),
@@ -234,7 +235,7 @@ public partial class MainWindow : Window
         ProgressFill.Width = Math.Max(0, ProgressShell.ActualWidth * (clamped / 100));
     }
 
-    private async void TerminalInput_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private async void TerminalInput_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Other keys, or Enter while input is off, reach the TextBox as normal.
         if (e.Key != Key.Enter || !_acceptingPromptInput)
