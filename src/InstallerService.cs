@@ -227,7 +227,7 @@ internal sealed class InstallerService
 
                 if (totalBytes > 0)
                 {
-                    var progressPercentage = 12d + (Math.Min(58d, downloadedBytes * 58d / totalBytes));
+                    var progressPercentage = 12d + Math.Min(58d, downloadedBytes * 58d / totalBytes);
                     progress?.Report(new InstallerProgress($"Downloading package {manifest.Version}...", progressPercentage));
                 }
             }
